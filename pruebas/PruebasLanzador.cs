@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Reflection;
 using System.Text.Json;
 using Xunit;
 
@@ -38,7 +39,10 @@ public class PruebasLanzador : IDisposable
 
     public void Dispose() => Directory.Delete(raiz, recursive: true);
 
-    private (int Codigo, string Salida) Lanzar(params string[] args)
+    private (int Codigo, string Salida) Lanzar(params string[] args) => Lanzar(args, elevado: false);
+
+    // Con elevado, los argumentos van en una sola línea armada con Entre, como la recibe la copia elevada.
+    private (int Codigo, string Salida) Lanzar(string[] args, bool elevado)
     {
         var psi = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "Instalar-weldeRen-Servidor"))
         {
@@ -46,8 +50,12 @@ public class PruebasLanzador : IDisposable
             RedirectStandardOutput = true,
             RedirectStandardError = true,
         };
-        foreach (var a in args)
-            psi.ArgumentList.Add(a);
+        var entre = Type.GetType("Lanzador, Instalar-weldeRen-Servidor")!.GetMethod("Entre", BindingFlags.NonPublic | BindingFlags.Static)!;
+        if (elevado)
+            psi.Arguments = string.Join(' ', args.Select(a => (string)entre.Invoke(null, [a])!));
+        else
+            foreach (var a in args)
+                psi.ArgumentList.Add(a);
         var carpeta = new DirectoryInfo(AppContext.BaseDirectory);
         while (!Directory.Exists(Path.Combine(carpeta.FullName, "stubs")))
             carpeta = carpeta.Parent!;
@@ -91,6 +99,16 @@ public class PruebasLanzador : IDisposable
         Assert.Equal("4321", json.GetProperty("nip").GetString());
         Assert.False(File.Exists(Nip) || File.Exists(Respuestas));
         Assert.Empty(Directory.GetDirectories(Tmp, "weldeRen_instalador_*"));
+    }
+
+    [Fact]
+    public void RelanzarElevadoPasaEnteraUnaCarpetaConEspacioYBarraAlFinal()
+    {
+        var conEspacio = Path.Combine(raiz, "zips bajados");
+        Directory.Move(Zips, conEspacio);
+        var (codigo, salida) = Lanzar(["--modo-prueba", "--silencioso", $"--instaladores={conEspacio}\\", $"--nip-archivo={Nip}"], elevado: true);
+        Assert.True(codigo == 0, salida);
+        Assert.True(File.Exists(Path.Combine(Prueba, "terminal", "terminal.txt")));
     }
 
     [Fact]

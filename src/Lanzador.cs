@@ -5,6 +5,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Security.Principal;
+using System.Text.RegularExpressions;
 
 /**
  * Explicación:
@@ -150,9 +151,10 @@ internal static class Lanzador
         return new WindowsPrincipal(id).IsInRole(WindowsBuiltInRole.Administrator);
     }
 
-    /** Escapa un argumento para re-lanzar el .exe elevado con Process.Start. */
+    /** Escapa un argumento para re-lanzar el .exe elevado con Process.Start; las barras antes de una
+     * comilla, o al final (antes de la comilla de cierre), se doblan para que no la escapen. */
     private static string Entre(string a) =>
-        a.Contains(' ') || a.Contains('"') ? "\"" + a.Replace("\"", "\\\"") + "\"" : a;
+        a.Contains(' ') || a.Contains('"') ? "\"" + Regex.Replace(Regex.Replace(a, @"(\\*)""", @"$1$1\"""), @"(\\+)\z", "$1$1") + "\"" : a;
 
     /** Espera una tecla para que no se cierre la ventanita. Puede que no haya consola. */
     private static void Pausa()
