@@ -50,9 +50,11 @@ public class PruebasLanzador : IDisposable
             RedirectStandardOutput = true,
             RedirectStandardError = true,
         };
-        var entre = Type.GetType("Lanzador, Instalar-weldeRen-Servidor")!.GetMethod("Entre", BindingFlags.NonPublic | BindingFlags.Static)!;
         if (elevado)
+        {
+            var entre = Type.GetType("Lanzador, Instalar-weldeRen-Servidor")!.GetMethod("Entre", BindingFlags.NonPublic | BindingFlags.Static)!;
             psi.Arguments = string.Join(' ', args.Select(a => (string)entre.Invoke(null, [a])!));
+        }
         else
             foreach (var a in args)
                 psi.ArgumentList.Add(a);
