@@ -36,13 +36,13 @@ internal static class Lanzador
         }
 
         var soloVer = args.Contains("--solo-ver");
-        var moPrueba = args.Contains("--modo-prueba");
+        var modoPrueba = args.Contains("--modo-prueba");
         var sinAdmin = args.Contains("--sin-admin");
         var silencioso = args.Contains("--silencioso"); // instalación desatendida (usable por RMM)
 
         // Pedir permiso de administrador relanzando este mismo .exe elevado (UAC lo maneja aquí).
         // La simulación, el modo de prueba, el modo sin admin y el silencioso no piden administrador.
-        if (!soloVer && !moPrueba && !sinAdmin && !silencioso && !EsAdministrador() && Environment.UserInteractive && !Console.IsInputRedirected)
+        if (!soloVer && !modoPrueba && !sinAdmin && !silencioso && !EsAdministrador() && Environment.UserInteractive && !Console.IsInputRedirected)
         {
             try
             {
