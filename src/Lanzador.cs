@@ -133,7 +133,7 @@ internal static class Lanzador
 
             // Pausar si falló o si fue simulación, para que no se pierda el mensaje;
             // en modo silencioso nunca se pausa.
-            if (!args.Contains("--silencioso") && proc.ExitCode != 0 | soloVer)
+            if (!silencioso && (proc.ExitCode != 0 || soloVer))
                 Pausa();
             return proc.ExitCode;
         }
