@@ -8,7 +8,6 @@ using System.Security.Principal;
 using System.Text.RegularExpressions;
 
 /**
- * Explicación:
  * Lanzador único para weldeRen: pide permiso de administrador, extrae el paquete embebido en un
  * directorio temporal, ejecuta el script Instalar-weldeRen-Servidor.ps1 con PowerShell de Windows
  * y borra TODO al terminar.
@@ -54,8 +53,7 @@ internal static class Lanzador
                 };
                 using var p = Process.Start(psi);
                 p?.WaitForExit();
-                // Returns the elevated copy's exit code. If Process.Start returns null, it returns
-                // 1.
+                // Returns the elevated copy's exit code. If Process.Start returns null, it returns 1.
                 return p?.ExitCode ?? 1;
             }
             catch (System.ComponentModel.Win32Exception)
