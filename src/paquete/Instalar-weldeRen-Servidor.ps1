@@ -1,5 +1,4 @@
 ﻿<#
- Explicación:
  Instalador de weldeRen Servidor, dentro del paquete que extrae el lanzador (Lanzador.cs). Instala desde
  la terminal y los zips ya bajados: cada zip va a su propia carpeta y las respuestas, con el NIP, a
  weldeRen.json. También quita weldeRen (con respaldo antes) y, con -SoloVer, solo cuenta lo que haría.
